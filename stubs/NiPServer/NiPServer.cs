@@ -17,7 +17,7 @@ namespace EvvaLix.NiP.Stub
 {
     /// <summary>
     /// Stand-in for the EvvaLix NiP server. Its users, organizations and task types come from data.xml;
-    /// sessions and one-time passwords live in memory.
+    /// sessions, one-time passwords, tasks and callback data live in memory.
     /// </summary>
     public class NiPServer : IDisposable
     {
@@ -56,6 +56,8 @@ namespace EvvaLix.NiP.Stub
         private readonly X509Certificate2 _certificate = MakeCertificate("NiP server stand-in");
         private readonly List<User> _users = new List<User>();
         private readonly Dictionary<String, Session> _sessions = new Dictionary<String, Session>();
+        private readonly XElement _tasks = new XElement("Tasks");
+        private readonly Dictionary<String, String> _callbacks = new Dictionary<String, String>();
         private readonly String[] _mode;
 
         public String Url { get; }
@@ -227,6 +229,10 @@ namespace EvvaLix.NiP.Stub
             var format = Part(5, "JSON");
             var request = Utility.Decompress(Utility.AesDecryption(Convert.FromBase64String(blob.Value), key, iv), compression);
             var result = Operate(op, session, XElement.Parse(Utility.ReformatInfoBlob(Utility.ToString(request), format)));
+            if (format == "JSON")
+            {
+                ToJsonForm(result);
+            }
             var reply = Encoding.UTF8.GetBytes(Utility.FormatInfoBlob(result.ToString(SaveOptions.DisableFormatting), format));
             return Envelope(op, "NPR_SUCCESS", "<Blob>" + Utility.ToBase64String(Utility.AesEncryption(Utility.Compress(reply, compression), key, iv)) + "</Blob>");
         }
@@ -303,6 +309,58 @@ namespace EvvaLix.NiP.Stub
             return new XElement("Info", new XElement("Signature", Utility.ToBase64String(signature)));
         }
 
+        /// <summary>
+        /// In JSON mode a list goes as one XList element per item, which FormatInfoBlob turns into a JSON array
+        /// </summary>
+        private static void ToJsonForm(XElement info)
+        {
+            foreach (var list in info.Descendants().Where(element => element.Name.LocalName.EndsWith("List")).Reverse().ToList())
+            {
+                list.ReplaceWith(list.Elements().Select(item => new XElement(list.Name, item.Nodes())));
+            }
+        }
+
+        /// <summary>
+        /// The items of a list in either form: XList/XObj, or one XList element per item
+        /// </summary>
+        private static IEnumerable<XElement> Items(XElement parent, String list, String obj)
+        {
+            return parent.Elements(list).SelectMany(element => element.Element(obj) != null ? element.Elements(obj) : new[] { element });
+        }
+
+        private static String Pairs(XElement action, String list, String obj, String label)
+        {
+            return String.Concat(Items(action, list, obj).Where(item => !((String)item.Element("Id")).Contains("Password"))
+                .Select(item => "|" + label + ":" + (String)item.Element("Id") + "=" + (String)item.Element("Value")));
+        }
+
+        /// <summary>
+        /// The text the client signs for an action (Client.AddSignatureToTask)
+        /// </summary>
+        private static String SignedText(XElement task, XElement action, int index)
+        {
+            var text = "user=" + (String)action.Element("UserId") + "|task=" + (String)task.Element("Id") + "|index=" + index +
+                       "|action=" + (String)action.Element("Type").Element("Name") +
+                       Pairs(action, "InputFieldList", "InputFieldObj", "value") + Pairs(action, "ParameterList", "ParameterObj", "hidden");
+            var confirmation = action.Element("Info")?.Element("confirmation");
+            if (confirmation?.Element("id") != null && confirmation.Element("value") != null)
+            {
+                text += "|confirm:" + (String)confirmation.Element("id") + "=" + (String)confirmation.Element("value");
+            }
+            return text;
+        }
+
+        private static bool Open(XElement task)
+        {
+            return (String)task.Element("State") == "Open";
+        }
+
+        private static XElement TaskList(IEnumerable<XElement> tasks)
+        {
+            var items = tasks.Select(task => new XElement("TaskListObj", task.Element("Id"), task.Element("TypeId"), task.Element("ObjectType"), task.Element("ObjectId"))).ToList();
+            return items.Count > 0 ? new XElement("TaskList", items) : null;
+        }
+
         private static XElement Find(XElement list, String id, String what)
         {
             return list.Elements().FirstOrDefault(item => (String)item.Element("Id") == id) ?? throw new Exception("unknown " + what + " " + id);
@@ -311,8 +369,99 @@ namespace EvvaLix.NiP.Stub
         private XElement Operate(String op, Session session, XElement info)
         {
             var id = (String)info.Element("Id");
+            var type = (String)info.Element("Type");
             switch (op)
             {
+                case "CreateTask":
+                {
+                    var taskType = Find(_data.Element("TaskTypeList"), (String)info.Element("TypeId"), "task type");
+                    var task = new XElement("Task", new XElement("Id", _tasks.Elements().Count() + 1), new XElement("TypeId", (String)taskType.Element("Id")),
+                        taskType.Element("ObjectType"), new XElement("ObjectId", (String)info.Element("ObjectId")), new XElement("State", "Open"), taskType.Element("ActionList"));
+                    foreach (var action in task.Descendants("ActionObj"))
+                    {
+                        action.SetElementValue("UserId", session.User.Id);
+                    }
+                    task.Descendants("ActionObj").First().Element("State").SetElementValue("Id", 1);
+                    _tasks.Add(task);
+                    return new XElement("Info", task);
+                }
+                case "ExecuteTask":
+                {
+                    var sent = info.Element("Task") ?? throw new Exception("no task given");
+                    var task = Find(_tasks, (String)sent.Element("Id"), "task");
+                    if (!Open(task))
+                    {
+                        throw new Exception("task " + (String)task.Element("Id") + " is " + (String)task.Element("State"));
+                    }
+                    var actions = task.Descendants("ActionObj").ToList();
+                    var index = actions.FindIndex(action => (String)action.Element("State").Element("Id") == "1");
+                    var sentAction = Items(sent, "ActionList", "ActionObj").ElementAtOrDefault(index) ?? throw new Exception("action " + index + " not given");
+                    var requireSignature = (String)actions[index].Element("RequireSignature");
+                    if (requireSignature == null || requireSignature.ToLower() == "true")
+                    {
+                        var signed = _pkcs7.VerifyData(Convert.FromBase64String((String)sentAction.Element("Signature") ?? ""), session.User.Certificate);
+                        if (signed == null || Utility.ToString(signed) != SignedText(sent, sentAction, index))
+                        {
+                            throw new Exception("dialog signature not verified");
+                        }
+                    }
+                    foreach (var field in actions[index].Descendants("InputFieldObj"))
+                    {
+                        var value = Items(sentAction, "InputFieldList", "InputFieldObj").FirstOrDefault(item => (String)item.Element("Id") == (String)field.Element("Id"))?.Element("Value");
+                        field.SetElementValue("Value", (String)value ?? "");
+                    }
+                    actions[index].Element("State").SetElementValue("Id", 2);
+                    if (index + 1 < actions.Count)
+                    {
+                        actions[index + 1].Element("State").SetElementValue("Id", 1);
+                    }
+                    else
+                    {
+                        task.SetElementValue("State", "Finished");
+                        _callbacks["Task/" + (String)task.Element("Id")] = String.Join("|", task.Descendants("InputFieldObj").Select(field => (String)field.Element("Id") + "=" + (String)field.Element("Value")));
+                    }
+                    return new XElement("Info", task);
+                }
+                case "CancelTask":
+                    Find(_tasks, id, "task").SetElementValue("State", "Cancelled");
+                    return new XElement("Info");
+                case "Search":
+                {
+                    if (type != "Task")
+                    {
+                        throw new Exception("cannot search " + type);
+                    }
+                    var open = _tasks.Elements().Where(task => Open(task) && (String)task.Element("ObjectType") == (String)info.Element("Directive")).ToList();
+                    var page = open.Skip(int.Parse((String)info.Element("Offset"))).Take(int.Parse((String)info.Element("Limit")));
+                    return new XElement("Info", new XElement("ResultCounter", open.Count), TaskList(page));
+                }
+                case "GetData":
+                {
+                    if (String.IsNullOrEmpty(type))
+                    {
+                        return new XElement("Info", Find(_tasks, id, "task"));
+                    }
+                    if (!_callbacks.Remove(type + "/" + id, out var value))
+                    {
+                        throw new Exception("no callback data for " + type + " " + id);
+                    }
+                    return new XElement("Info", new XElement("Type", type), new XElement("Id", id), new XElement("Value", value));
+                }
+                case "GetObject":
+                {
+                    if (type == "Task")
+                    {
+                        return new XElement("Info", Find(_tasks, id, "task"));
+                    }
+                    var named = _tasks.Elements().Where(task => (String)task.Element("ObjectType") == type && (String)task.Element("ObjectId") == id).ToList();
+                    if (named.Count == 0)
+                    {
+                        throw new Exception("unknown " + type + " " + id);
+                    }
+                    return new XElement("Info", new XElement(type, new XElement("Id", id), TaskList(named.Where(Open))));
+                }
+                case "GetList":
+                    return new XElement("Info", _data.Element(type ?? "") ?? throw new Exception("unknown list " + type));
                 case "GetLoginStatus":
                     return new XElement("Info", new XElement("UserId", session.User.Id), new XElement("OrganizationId", session.OrganizationId));
                 case "SwitchOrganization":

@@ -555,11 +555,11 @@ namespace EvvaLix.NiP.Client
                 return taskXML;
             
             var inputFieldList = actionNode.SelectNodes(".//InputFieldObj"); //mutiple InputFieldObj (ListObj)
-            if (inputFieldList == null || inputFieldList.Count > 0)
+            if (inputFieldList == null || inputFieldList.Count == 0)
                 inputFieldList = actionNode.SelectNodes(".//InputFieldList");
 
             var parameterList = actionNode.SelectNodes(".//ParameterObj");
-            if (parameterList == null || parameterList.Count > 0)
+            if (parameterList == null || parameterList.Count == 0)
                 parameterList = actionNode.SelectNodes(".//ParameterList");
 
             var userId = actionNode.SelectSingleNode("./UserId/.").InnerText;
