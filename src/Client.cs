@@ -118,8 +118,8 @@ namespace EvvaLix.NiP.Client
                 // check the content has been signed with the expected public key
                 if (x509Cert != null)
                 {
-                    X509Certificate2Collection listOfSigners = new X509Certificate2Collection(signedCms.Certificates);
-                    bool listOfSignersContainsOurSigner = listOfSigners.Cast<X509Certificate2>().Contains(x509Cert);
+                    X509Certificate2Collection listOfSigners = new X509Certificate2Collection(signedCms.SignerInfos.Cast<SignerInfo>().Select(signerInfo => signerInfo.Certificate).ToArray());
+                    bool listOfSignersContainsOurSigner = listOfSigners.Cast<X509Certificate2>().Any(signer => signer.RawData.SequenceEqual(x509Cert.RawData));
 
                     if (!listOfSignersContainsOurSigner)
                     {

@@ -431,7 +431,7 @@ namespace EvvaLix.NiP.Client
                 return xElement;
             }
 
-            return new XElement((XName)xmlDocument.Name.LocalName, (object)xmlDocument.Elements().Select(new Func<XElement, XElement>(RemoveNameSpaces)));
+            return new XElement((XName)xmlDocument.Name.LocalName, (object)xmlDocument.Attributes().Where(attribute => !attribute.IsNamespaceDeclaration), (object)xmlDocument.Elements().Select(new Func<XElement, XElement>(RemoveNameSpaces)));
         }
 
         public static bool VerifySuccess(string soapMessage) {

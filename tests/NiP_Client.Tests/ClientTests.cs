@@ -20,13 +20,15 @@ namespace EvvaLix.NiP.Client.Tests
         }
 
         [Fact]
-        public void FillInActionsRejectsAFieldOrASelectOptionTheActiveActionLacks()
+        public void FillInActionsSkipsAnEmptyMultiSelectOptionAndRejectsAFieldOrASelectOptionTheActiveActionLacks()
         {
             var task = "<Task><Id>7</Id><ActionList><ActionObj><Id>1</Id><State><Id>1</Id></State><InputFieldList>" +
                        "<InputFieldObj><Id>colour</Id><Type>select</Type><Value /><ValueList><ValueObj><Id>red</Id><Name>Red</Name></ValueObj></ValueList></InputFieldObj>" +
+                       "<InputFieldObj><Id>days</Id><Type>selectmultiple</Type><Value /><ValueList><ValueObj><Id>mon</Id><Name>Monday</Name></ValueObj></ValueList></InputFieldObj>" +
                        "</InputFieldList></ActionObj></ActionList></Task>";
 
             Assert.Contains("<Value>red</Value>", _client.FillInActions(task, new[] { Tuple.Create("colour", "Red") }));
+            Assert.Contains("<Value>mon</Value>", _client.FillInActions(task, new[] { Tuple.Create("days", "Monday|") }));
             Assert.Throws<ArgumentException>(() => _client.FillInActions(task, new[] { Tuple.Create("size", "L") }));
             Assert.Throws<ArgumentException>(() => _client.FillInActions(task, new[] { Tuple.Create("colour", "Green") }));
         }

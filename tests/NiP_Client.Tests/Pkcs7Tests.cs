@@ -1,5 +1,6 @@
 using System;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Xunit;
@@ -33,10 +34,15 @@ namespace EvvaLix.NiP.Client.Tests
             var signer = MakeCertificate("signer");
 
             var signed = _pkcs7.SignData(_data, signer, false);
+            var signedByAnother = new SignedCms(new ContentInfo(_data));
+            var another = new CmsSigner(MakeCertificate("other")) { IncludeOption = X509IncludeOption.EndCertOnly };
+            another.Certificates.Add(signer);
+            signedByAnother.ComputeSignature(another);
 
             Assert.Equal(_data, _pkcs7.VerifyData(signed, signer));
             Assert.Equal(_data, _pkcs7.VerifyData(signed, null));
             Assert.Null(_pkcs7.VerifyData(signed, MakeCertificate("other")));
+            Assert.Null(_pkcs7.VerifyData(signedByAnother.Encode(), signer));
         }
     }
 }

@@ -84,6 +84,15 @@ namespace EvvaLix.NiP.Client.Tests
         }
 
         [Fact]
+        public void GetInfoTestTakesTheCallsContentWithoutNamespacesAndKeepsAttributes()
+        {
+            var message = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><ExecuteTask xmlns=\"http://www.evvalix.com/NiP\">" +
+                          "<Info><Task Version=\"2\"><Id>7</Id></Task></Info></ExecuteTask></soap:Body></soap:Envelope>";
+
+            Assert.Equal("<Info><Task Version=\"2\"><Id>7</Id></Task></Info>", Utility.GetInfoTest(message));
+        }
+
+        [Fact]
         public void NaiveParseXmlTagTakesFromTheFirstOpeningToTheLastClosingTag()
         {
             var xml = "<Info><TaskList><Id>1</Id></TaskList><TaskList><Id>2</Id></TaskList></Info>";

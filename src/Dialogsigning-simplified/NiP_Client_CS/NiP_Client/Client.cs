@@ -236,6 +236,10 @@ namespace EvvaLix.NiP.Client
                         {
                             throw new ArgumentException("Inputfield with ID " + inputFieldId + "  does not contain Select Option with Name or ID " + inputFieldValue);
                         }
+                        if (selectInputFieldNode == null)
+                        {
+                            continue;
+                        }
 
                         if (!first)
                         {
