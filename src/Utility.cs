@@ -420,18 +420,18 @@ namespace EvvaLix.NiP.Client
         {
             if (!xmlDocument.HasElements)
             {
-                XElement xElement = new XElement((XName)xmlDocument.Name.LocalName);
+                XElement xElement = new XElement(xmlDocument.Name.LocalName);
                 xElement.Value = xmlDocument.Value;
 
                 foreach (XAttribute attribute in xmlDocument.Attributes())
                 {
-                    xElement.Add((object)attribute);
+                    xElement.Add(attribute);
                 }
 
                 return xElement;
             }
 
-            return new XElement((XName)xmlDocument.Name.LocalName, (object)xmlDocument.Attributes().Where(attribute => !attribute.IsNamespaceDeclaration), (object)xmlDocument.Elements().Select(new Func<XElement, XElement>(RemoveNameSpaces)));
+            return new XElement(xmlDocument.Name.LocalName, xmlDocument.Attributes().Where(attribute => !attribute.IsNamespaceDeclaration), xmlDocument.Elements().Select(RemoveNameSpaces));
         }
 
         public static bool VerifySuccess(string soapMessage) {

@@ -1165,7 +1165,7 @@ namespace EvvaLix.NiP.Client
             }
             var b64 = Utility.ParseXmlElem(_sMessage, "<Blob>");
 
-            var bytes = Convert.FromBase64String((b64));
+            var bytes = Convert.FromBase64String(b64);
             bytes = Utility.AesDecryption(bytes, _key, _iv);
             bytes = Utility.Decompress(bytes, _sCompressionMode);
             _sMessage = _sMessage.Replace("<Blob>", string.Empty);
