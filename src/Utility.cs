@@ -239,7 +239,7 @@ namespace EvvaLix.NiP.Client
                             int read;
                             do
                             {
-                                read = unzip.Read(buffer, 0, 4096);
+                                read = unzip.Read(buffer, 0, buffer.Length);
                                 if (read > 0)
                                 {
                                     output.Write(buffer, 0, read);
