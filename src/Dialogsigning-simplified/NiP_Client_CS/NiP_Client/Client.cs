@@ -690,9 +690,9 @@ namespace EvvaLix.NiP.Client
 
             var reply = InvokeMessage(verbose);
             Utility.VerifySuccess(reply);
-            var ar1 = Utility.NaiveParseXmlTag(reply, "ResultCounter", false);
-            Console.WriteLine("Found " + ar1 + " results");
-            return "<ResultCounter>" + ar1 + "</ResultCounter>" + Utility.NaiveParseXmlTag(reply, type + "List", true);
+            var resultCounter = Utility.NaiveParseXmlTag(reply, "ResultCounter", false);
+            Console.WriteLine("Found " + resultCounter + " results");
+            return "<ResultCounter>" + resultCounter + "</ResultCounter>" + Utility.NaiveParseXmlTag(reply, type + "List", true);
         }
 
         /// <summary>
